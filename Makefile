@@ -14,11 +14,12 @@ bin/tunnel.dll: stubs/wireguard.c stubs/winstub.h
 bin/wireguard.dll: bin/tunnel.dll
 	ln -sf tunnel.dll $@
 
-$(PROGRAM): $(wildcard src/*/* stubs/Windows/*)
+$(PROGRAM): $(wildcard src/*/*.cs* stubs/Windows/*.cs*)
 	dotnet build src/CalriFen -c Release -o build
 	mkbundle --simple --deps -L build --machine-config /etc/mono/4.5/machine.config --config /etc/mono/config -o $@ build/belnerio-win32-driverserver.exe
 
 test: all
+	rm -rf build/winstub build/eventlog
 	WINSTUB_DIR=$(CURDIR)/build/winstub MONO_EVENTLOG_TYPE=local:$(CURDIR)/build/eventlog LD_LIBRARY_PATH=$(CURDIR)/bin dotnet test tests
 
 .PHONY: all test

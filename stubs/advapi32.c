@@ -92,21 +92,21 @@ static int spawn(char *command)
     argv[n] = NULL;
     if (!n || pipe(pipes)) return 0;
     pid_t child = fork();
-    if (child == 0) {
-        pid_t grandchild = fork();
-        if (grandchild == 0) {
-            setsid();
+    if (child == 0 && fork() == 0) {
+        setsid();
+        pid = getpid();
+        if (write(pipes[1], &pid, sizeof pid) == sizeof pid) {
             int null = open("/dev/null", O_RDWR);
             dup2(null, 0), dup2(null, 1), dup2(null, 2);
             for (int fd = 3; fd < 1024; fd++) close(fd);
             execv(argv[0], argv);
-            _exit(127);
         }
-        if (write(pipes[1], &grandchild, sizeof grandchild) < 0) _exit(1);
-        _exit(0);
+        _exit(127);
     }
+    if (child == 0) _exit(0);
     close(pipes[1]);
-    if (child > 0 && read(pipes[0], &pid, sizeof pid) == sizeof pid) waitpid(child, NULL, 0);
+    if (child > 0 && read(pipes[0], &pid, sizeof pid) != sizeof pid) pid = 0;
+    if (child > 0) waitpid(child, NULL, 0);
     close(pipes[0]);
     return pid;
 }

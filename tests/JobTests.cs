@@ -138,7 +138,7 @@ public class JobTests
         Assert.StartsWith("BelneRio VPN service allows", service["description"]);
         Assert.Equal("1", service["sidtype"]);
         Assert.Equal("1", service["deleted"]);
-        Assert.Equal($"{Exe}\0/service\0{config}\0", File.ReadAllText($"/proc/{service["pid"]}/cmdline"));
+        Until(() => File.ReadAllText($"/proc/{service["pid"]}/cmdline") == $"{Exe}\0/service\0{config}\0");
         Run("", "disconnect", config);
     }
 
