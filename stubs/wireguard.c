@@ -54,7 +54,6 @@ void *WireGuardOpenAdapter(const WCHAR *name)
     FILE *f = open_adapter(a->name);
     if (f) return fclose(f), a;
     free(a);
-    errno = 2;
     return NULL;
 }
 

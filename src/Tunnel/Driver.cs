@@ -1,3 +1,7 @@
+/*
+ * Reads a WireGuard adapter's interface and peers through wireguard.dll. The handle opened by the
+ * constructor is closed when the adapter is collected.
+ */
 using System;
 using System.ComponentModel;
 using System.Runtime.InteropServices;

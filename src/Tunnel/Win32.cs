@@ -1,3 +1,6 @@
+/*
+ * The Service Control Manager calls of advapi32.dll that Service makes, with the values they take.
+ */
 using System;
 using System.Runtime.InteropServices;
 
@@ -21,7 +24,7 @@ namespace Tunnel
 
         public enum ServiceControl : uint { Stop = 1 }
 
-        public enum ServiceState : uint { Stopped = 1, StopPending = 3, Running = 4 }
+        public enum ServiceState : uint { Stopped = 1 }
 
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
         public struct ServiceDescription
