@@ -105,8 +105,10 @@ static int spawn(char *command)
     }
     if (child == 0) _exit(0);
     close(pipes[1]);
-    if (child > 0 && read(pipes[0], &pid, sizeof pid) != sizeof pid) pid = 0;
-    if (child > 0) waitpid(child, NULL, 0);
+    if (child > 0) {
+        if (read(pipes[0], &pid, sizeof pid) != sizeof pid) pid = 0;
+        waitpid(child, NULL, 0);
+    }
     close(pipes[0]);
     return pid;
 }
