@@ -99,12 +99,13 @@ public class JobTests
     {
         string log = Path.Combine(Environment.GetEnvironmentVariable("MONO_EVENTLOG_TYPE").Substring(6), "BelneRio");
         int before = Directory.Exists(log) ? Directory.GetFiles(log).Length : 0;
-        var process = Start(new[] { "connect", "x" }, withStubs: false);
+        string config = Config();
+        var process = Start(new[] { "connect", config }, withStubs: false);
         process.WaitForExit();
         Assert.Equal(1, process.ExitCode);
         var entries = Directory.GetFiles(log).OrderBy(f => int.Parse(Path.GetFileNameWithoutExtension(f))).Skip(before).Select(File.ReadAllText).ToArray();
         Assert.Contains("Helper service is initializing", entries[0]);
-        Assert.Contains("connect,x", entries[1]);
+        Assert.Contains("connect," + config, entries[1]);
         Assert.Contains("DllNotFoundException: advapi32.dll", entries[2]);
     }
 
@@ -184,6 +185,9 @@ public class JobTests
         string config = Config();
         var process = Start(new[] { "/background" });
         Func<string, string> ask = line => { process.StandardInput.WriteLine(line); return process.StandardOutput.ReadLine(); };
+        File.WriteAllText(config, "");
+        Assert.Equal("<|ERR|>", ask("connect " + config));
+        config = Config();
         Assert.Equal("<|ACK|>", ask("connect " + config));
         Assert.Contains(config, Store()["binpath"]);
         Until(() => ask("stats") == "0 0");

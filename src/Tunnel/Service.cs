@@ -39,6 +39,9 @@ namespace Tunnel
             var serviceName = $"BelneRioVPN${"wgpreconf"}";
             string displayName = $"{LongName}: {"wgpreconf"}";
 
+            if(new FileInfo(configFile).Length == 0)
+                throw new FileLoadException("Configuration file is empty!");
+
             string exe = Process.GetCurrentProcess().MainModule.FileName;
             // Both paths are quoted so that spaces in them do not split the SCM command line.
             string binPath = $"\"{exe}\" /service \"{configFile}\"";
@@ -75,9 +78,6 @@ namespace Tunnel
                     // it once the running instance stops.
                     if (ephemeral && !Win32.DeleteService(svcHandle))
                         throw new Win32Exception(Marshal.GetLastWin32Error());
-
-                    if(new FileInfo(configFile).Length == 0)
-                        throw new FileLoadException("Configuration file is empty!");
                 }
                 finally
                 {
@@ -86,9 +86,9 @@ namespace Tunnel
             }
             catch (Exception)
             {
-                // Any failure after the SCM opens, including the empty-config check, ends Add
-                // without throwing, and the outer finally still closes the SCM handle.
-                return;
+                // Any failure after the SCM opens reaches the caller, and the outer finally still
+                // closes the SCM handle.
+                throw;
             }
             finally
             {
