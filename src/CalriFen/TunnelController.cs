@@ -26,21 +26,18 @@ namespace CalriFen
 
         public static ulong[] getTransferRates(string configFile)
         {
-            Tunnel.Driver.Adapter adapter = null;
-            if (adapter == null) adapter = Tunnel.Service.GetAdapter(configFile);
+            var adapter = Tunnel.Service.GetAdapter(configFile);
 
             ulong rxBytes = 0;
             ulong txBytes = 0;
 
-            foreach (var PeerConfig in adapter.GetConfiguration().Peers)
+            foreach (var peer in adapter.GetConfiguration().Peers)
             {
-                rxBytes += PeerConfig.RxBytes;
-                txBytes += PeerConfig.TxBytes;
+                rxBytes += peer.RxBytes;
+                txBytes += peer.TxBytes;
             }
 
-            ulong[] rates = { rxBytes, txBytes };
-
-            return rates;
+            return new[] { rxBytes, txBytes };
         }
     }
 }
