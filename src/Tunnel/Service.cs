@@ -36,8 +36,8 @@ namespace Tunnel
         {
             // The name does not depend on configFile, so each Add replaces the one existing
             // service, and Remove builds the identical name to find it.
-            var serviceName = $"BelneRioVPN${"wgpreconf"}";
-            string displayName = $"{LongName}: {"wgpreconf"}";
+            var serviceName = "BelneRioVPN$wgpreconf";
+            string displayName = $"{LongName}: wgpreconf";
 
             if(new FileInfo(configFile).Length == 0)
                 throw new FileLoadException("Configuration file is empty!");
@@ -66,8 +66,8 @@ namespace Tunnel
                     throw new Win32Exception(Marshal.GetLastWin32Error());
                 try
                 {
-                    Win32.ServiceSidType SidType = Win32.ServiceSidType.Unrestricted;
-                    if (!Win32.ChangeServiceConfig2(svcHandle, Win32.ServiceConfigType.SidInfo, ref SidType))
+                    Win32.ServiceSidType sidType = Win32.ServiceSidType.Unrestricted;
+                    if (!Win32.ChangeServiceConfig2(svcHandle, Win32.ServiceConfigType.SidInfo, ref sidType))
                         throw new Win32Exception(Marshal.GetLastWin32Error());
                     Win32.ServiceDescription description = new Win32.ServiceDescription { lpDescription = Description };
                     if (!Win32.ChangeServiceConfig2(svcHandle, Win32.ServiceConfigType.Description, ref description))
@@ -84,12 +84,6 @@ namespace Tunnel
                     Win32.CloseServiceHandle(svcHandle);
                 }
             }
-            catch (Exception)
-            {
-                // Any failure after the SCM opens reaches the caller, and the outer finally still
-                // closes the SCM handle.
-                throw;
-            }
             finally
             {
                 Win32.CloseServiceHandle(scmHandle);
@@ -98,7 +92,7 @@ namespace Tunnel
 
         public static void Remove(bool waitForStop)
         {
-            var serviceName = $"BelneRioVPN${"wgpreconf"}";
+            var serviceName = "BelneRioVPN$wgpreconf";
 
             var scmHandle = Win32.OpenSCManager(null, null, Win32.ScmAccessRights.AllAccess);
             if (scmHandle == IntPtr.Zero)
@@ -112,14 +106,14 @@ namespace Tunnel
                     return;
                 try
                 {
-                    var ss = new Win32.ServiceStatus();
+                    var status = new Win32.ServiceStatus();
                     // The result of the stop request is ignored, so a service that is already
                     // stopped still goes on to deletion.
-                    Win32.ControlService(svcHandle, Win32.ServiceControl.Stop, ss);
+                    Win32.ControlService(svcHandle, Win32.ServiceControl.Stop, status);
                     // Polls once a second, up to 180 times, and stops early when the state reads
                     // Stopped or the status query fails. When waitForStop is false, it does not
                     // wait at all.
-                    for (int i = 0; waitForStop && i < 180 && Win32.QueryServiceStatus(svcHandle, ss) && ss.dwCurrentState != Win32.ServiceState.Stopped; ++i)
+                    for (int i = 0; waitForStop && i < 180 && Win32.QueryServiceStatus(svcHandle, status) && status.dwCurrentState != Win32.ServiceState.Stopped; ++i)
                         System.Threading.Thread.Sleep(1000);
 
                     // Error 1072 from DeleteService is tolerated. Any other failure throws after
